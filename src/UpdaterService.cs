@@ -217,8 +217,8 @@ public sealed class UpdaterService
             using (var resp = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct))
             {
                 resp.EnsureSuccessStatusCode();
-                await using var net = await resp.Content.ReadAsStreamAsync(ct);
-                await using var fs = File.Create(tempFile);
+                using var net = await resp.Content.ReadAsStreamAsync(ct);
+                using var fs = File.Create(tempFile);
                 var buffer = new byte[64 * 1024];
                 int read;
                 while ((read = await net.ReadAsync(buffer, ct)) > 0)
