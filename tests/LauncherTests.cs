@@ -14,8 +14,6 @@ public sealed class LauncherTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
 
-    private static LauncherConfig ConfigFor(string manifestUrl) => new(manifestUrl, "Game", "TantraEternal.exe");
-
     [Fact]
     public void OpeningTheFormUpdatesTheGameAndEnablesPlay()
     {
@@ -54,7 +52,7 @@ public sealed class LauncherTests : IDisposable
     {
         var pak = new byte[] { 7, 8, 9 };
         using var server = new TestPatchServer("3.0", new() { ["TantraEternal.exe"] = Exe, ["a.pak"] = pak });
-        var config = ConfigFor(server.ManifestUrl);
+        var config = new LauncherConfig(server.ManifestUrl);
         var updater = new UpdaterService();
         var pakPath = Path.Combine(_dir, "a.pak");
 
@@ -78,7 +76,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public async Task AnUnreachableServerRunsOfflineOnlyWhenTheGameIsPresent()
     {
-        var config = ConfigFor($"http://127.0.0.1:{TestPatchServer.FreePort()}/manifest.json");
+        var config = new LauncherConfig($"http://127.0.0.1:{TestPatchServer.FreePort()}/manifest.json");
         var updater = new UpdaterService();
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => updater.CheckAndUpdateAsync(_dir, config, false, _progress, default));
@@ -140,7 +138,7 @@ public sealed class LauncherTests : IDisposable
         File.WriteAllText(Path.Combine(_dir, ".tantra-version"), "3.9");
 
         await Assert.ThrowsAsync<InvalidDataException>(() =>
-            new UpdaterService().CheckAndUpdateAsync(_dir, ConfigFor(server.ManifestUrl), false, _progress, default));
+            new UpdaterService().CheckAndUpdateAsync(_dir, new LauncherConfig(server.ManifestUrl), false, _progress, default));
         Assert.Empty(Directory.GetFiles(_dir, "*.part"));
         Assert.Equal("3.9", File.ReadAllText(Path.Combine(_dir, ".tantra-version")));
     }
@@ -150,7 +148,7 @@ public sealed class LauncherTests : IDisposable
     {
         using var server = new TestPatchServer("5.0", new());
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
-            new UpdaterService().CheckAndUpdateAsync(_dir, ConfigFor(server.ManifestUrl), false, _progress, default));
+            new UpdaterService().CheckAndUpdateAsync(_dir, new LauncherConfig(server.ManifestUrl), false, _progress, default));
     }
 
     [Theory]
