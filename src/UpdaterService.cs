@@ -107,7 +107,8 @@ public sealed class UpdaterService
         UpdateManifest manifest,
         string gameDir,
         bool forceHashCheck,
-        IProgress<UpdateProgress>? progress = null)
+        IProgress<UpdateProgress>? progress = null,
+        CancellationToken ct = default)
     {
         var versionFile = Path.Combine(gameDir, ".tantra-version");
         // When the stored version equals the manifest version, files are only checked for
@@ -119,6 +120,7 @@ public sealed class UpdaterService
         var pending = new List<ManifestFile>();
         for (var i = 0; i < manifest.Files.Count; i++)
         {
+            ct.ThrowIfCancellationRequested();
             var f = manifest.Files[i];
             var dest = ResolveSafePath(gameDir, f.Path);
             if (!File.Exists(dest))
@@ -188,7 +190,8 @@ public sealed class UpdaterService
         if (manifest is null || manifest.Files.Count == 0)
             throw new InvalidOperationException("Manifesto de atualização inválido ou vazio.");
 
-        var pending = ComputePendingDownloads(manifest, gameDir, forceVerify, progress);
+        // Hashing runs off the caller's (UI) thread so the window keeps painting and closing cancels it.
+        var pending = await Task.Run(() => ComputePendingDownloads(manifest, gameDir, forceVerify, progress, ct), ct);
         if (pending.Count == 0)
         {
             // Nothing needed downloading, so the local files already match this manifest version.
@@ -234,7 +237,7 @@ public sealed class UpdaterService
                 }
             }
 
-            if (!string.Equals(ComputeSha256(tempFile), item.Sha256, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(await Task.Run(() => ComputeSha256(tempFile), ct), item.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 // The partial file is removed and the exception stops the remaining downloads. The
                 // version file is left untouched, so the next run checks again.

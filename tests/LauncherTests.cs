@@ -71,6 +71,20 @@ public sealed class LauncherTests : IDisposable
         Assert.True(forced.UpdatesApplied);
         Assert.Equal("a.pak", Assert.Single(server.Downloads.Skip(2)));
         Assert.Equal(TestPatchServer.Sha256Hex(pak), UpdaterService.ComputeSha256(pakPath));
+
+        // Closing the window during the forced check cancels the hashing.
+        using var closing = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            updater.CheckAndUpdateAsync(_dir, config, true, new CancelWhileHashing(closing), closing.Token));
+    }
+
+    private sealed class CancelWhileHashing(CancellationTokenSource cts) : IProgress<UpdateProgress>
+    {
+        public void Report(UpdateProgress value)
+        {
+            if (value.Message.StartsWith("Verificando"))
+                cts.Cancel();
+        }
     }
 
     [Fact]
