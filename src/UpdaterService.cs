@@ -46,7 +46,7 @@ public sealed class UpdaterService
         var path = Path.Combine(launcherDir, "launcher.json");
         if (!File.Exists(path))
         {
-            return new LauncherConfig("https://patch.example/downloads/manifest.json", "Game", "TantraEternal.exe");
+            return new LauncherConfig();
         }
 
         try
@@ -54,11 +54,11 @@ public sealed class UpdaterService
             var cfg = JsonSerializer.Deserialize<LauncherConfig>(File.ReadAllText(path), JsonOpts);
             // A JSON "null" document deserializes to null and gets the same defaults as a missing
             // file.
-            return cfg ?? new LauncherConfig("https://patch.example/downloads/manifest.json", "Game", "TantraEternal.exe");
+            return cfg ?? new LauncherConfig();
         }
         catch
         {
-            return new LauncherConfig("https://patch.example/downloads/manifest.json", "Game", "TantraEternal.exe");
+            return new LauncherConfig();
         }
     }
 
