@@ -113,9 +113,9 @@ public sealed class UpdaterService
         var versionFile = Path.Combine(gameDir, ".tantra-version");
         // When the stored version equals the manifest version, files are only checked for
         // existence and size and hashing is skipped. forceHashCheck turns the shortcut off.
-        var skipVer = !forceHashCheck
-                      && File.Exists(versionFile)
-                      && string.Equals(File.ReadAllText(versionFile).Trim(), manifest.Version, StringComparison.Ordinal);
+        var skipHashing = !forceHashCheck
+                          && File.Exists(versionFile)
+                          && string.Equals(File.ReadAllText(versionFile).Trim(), manifest.Version, StringComparison.Ordinal);
 
         var pending = new List<ManifestFile>();
         for (var i = 0; i < manifest.Files.Count; i++)
@@ -136,7 +136,7 @@ public sealed class UpdaterService
                 continue;
             }
 
-            if (skipVer)
+            if (skipHashing)
                 continue;
 
             // Progress is reported every 50th file, and only for files that reach hashing. For
